@@ -20,7 +20,7 @@ namespace RenvoNex
             _singleInstance = new System.Threading.Mutex(true, "Global\\RenvoNex_SingleInstance", out bool created);
             if (!created)
             {
-                BelveLia.Show("NS Remote Desktop is already running.\n\nClose the other window (or end it from Task Manager), then open again.\nTwo copies cannot use the same port 7070.",
+                NsDialog.Show("NS Remote Desktop is already running.\n\nClose the other window (or end it from Task Manager), then open again.\nTwo copies cannot use the same port 7070.",
                     "NS Remote Desktop", MessageBoxButton.OK, MessageBoxImage.Information);
                 // Shutdown only queues the exit, so the return is still needed to stop the rest of
                 // startup.
@@ -34,7 +34,7 @@ namespace RenvoNex
             // Allowed rather than the message itself.
             if (!string.IsNullOrWhiteSpace(gate.Message))
             {
-                BelveLia.Show(gate.Message, string.IsNullOrWhiteSpace(gate.Title) ? "NS Remote Desktop" : gate.Title,
+                NsDialog.Show(gate.Message, string.IsNullOrWhiteSpace(gate.Title) ? "NS Remote Desktop" : gate.Title,
                     MessageBoxButton.OK, gate.Allowed ? MessageBoxImage.Information : MessageBoxImage.Warning);
             }
 
@@ -45,7 +45,7 @@ namespace RenvoNex
                 if (gate.TryDownload)
                 {
                     bool downloaded = LicenseVersionGate.TryDownloadAndLaunch(gate.DownloadUrl, out string detail);
-                    BelveLia.Show(downloaded
+                    NsDialog.Show(downloaded
                             ? "The new installer was downloaded and opened.\n\nInstall / replace this copy, then start NS Remote Desktop again.\n\n" + detail
                             : "Could not download the update automatically.\n\nDownload from:\nhttps://solvario.example/RENVONEX/RENVONEX.exe\n\n" + (string.IsNullOrWhiteSpace(detail) ? "" : detail + "\n\n") + "This old version cannot run until you update.",
                         "Update NS Remote Desktop", MessageBoxButton.OK, downloaded ? MessageBoxImage.Information : MessageBoxImage.Warning);
@@ -72,7 +72,7 @@ namespace RenvoNex
             {
                 // The exception text is passed through HideInfrastructure before being shown to
                 // the user.
-                BelveLia.Show(
+                NsDialog.Show(
                     "Could not register this system on the Fabrikam Software license server.\n\nCheck your internet connection and try again.\n\nhttps://solvario.example/\n03000000001 / 03000000002\n\n" + RelayEndpoints.HideInfrastructure(ex.Message),
                     "Registration Failed",
                     MessageBoxButton.OK,

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using RenvoNex.Models;
 using RenvoNex.Services;
 using SysProcess = System.Diagnostics.Process;

@@ -99,7 +99,7 @@ public partial class MainViewModel : ObservableObject
 
         // The session is recorded before the window opens, so the refreshes below list it as
         // active.
-        var entry = AppServices.Instance.Sessions.Start(peerId, name, simulated: false);
+        var entry = AppServices.Instance.Sessions.Start(peerId, name, incoming: false);
         var window = new SessionWindow(id, name, entry, password);
         window.Show();
         Home.Refresh();

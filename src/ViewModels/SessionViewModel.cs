@@ -14,6 +14,7 @@ using Microsoft.Win32;
 using System.Threading;
 using RenvoNex.Models;
 using RenvoNex.Services;
+using WpfApp = System.Windows.Application;
 
 namespace RenvoNex.ViewModels;
 
@@ -173,7 +174,7 @@ public partial class SessionViewModel : ObservableObject
     public void SendMouseMove(int x, int y)
     {
         if (ViewOnly || !IsConnected) return;
-        _ = _client.SendMouseMove(x, y);
+        _client.SendMouseMove(x, y);
     }
 
     public void SendMouseDown(string button, int x, int y)

@@ -80,7 +80,7 @@ public partial class SessionWindow : Window
         {
             e.Handled = true;
             ReleaseRemoteModifiers();
-            await _vm.SyncClipboardToRemoteAsync(includeFiles: true);
+            await _vm.SyncClipboardToRemoteAsync(pasteAfter: true);
             return;
         }
 
@@ -246,7 +246,7 @@ public partial class SessionWindow : Window
     }
 
     private async void Clipboard_Click(object sender, RoutedEventArgs e)
-        => await _vm.SyncClipboardToRemoteAsync(includeFiles: false);
+        => await _vm.SyncClipboardToRemoteAsync(pasteAfter: false);
 
     private void Cad_Click(object sender, RoutedEventArgs e) => _vm.SendCtrlAltDel();
 
