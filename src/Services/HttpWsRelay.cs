@@ -139,7 +139,7 @@ public sealed class HttpWsRelay : IDisposable
         {
             if (!waiter.Paired)
             {
-                _waiting.TryRemove(deskId, out _);
+                _waiting.TryRemove(new KeyValuePair<string, WaitingWs>(deskId, waiter));
                 try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "gone", CancellationToken.None); } catch { }
                 ws.Dispose();
             }

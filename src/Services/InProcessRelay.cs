@@ -140,7 +140,7 @@ public sealed class InProcessRelay : IDisposable
         {
             if (!waiter.Paired)
             {
-                _waiting.TryRemove(deskId, out _);
+                _waiting.TryRemove(new KeyValuePair<string, WaitingHost>(deskId, waiter));
                 try { tcp.Close(); } catch { }
             }
         }
