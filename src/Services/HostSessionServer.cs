@@ -56,7 +56,7 @@ public sealed class HostSessionServer : IDisposable
         var first = _settings.Settings.ListenPort;
         for (var port = first; port <= Math.Max(first, LastPort); port++)
         {
-            var listener = new TcpListener(IPAddress.Any, port) { ExclusiveAddressUse = true };
+            var listener = new TcpListener(IPAddress.Any, port);
             try
             {
                 listener.Start();
