@@ -1,5 +1,7 @@
 using System.Net;
+using RenvoNex.Models;
 using RenvoNex.Views.Dialogs;
+using RenvoNex.Views.Session;
 
 namespace RenvoNex.Services;
 
@@ -34,6 +36,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
         Discovery = new DiscoveryService(id.DeskId, () => Settings.Settings.ListenPort, () => Settings.Settings.Alias, () => LocalIpAddress);
         Host = new HostSessionServer(id, settings);
         Host.IncomingRequested += OnIncomingRequested;
+        Host.SessionStarted += OnSessionStarted;
     }
 
     public void Start()
@@ -74,6 +77,8 @@ public sealed class RemoteDesktopRuntime : IDisposable
     private async Task StartRelayAndInternetAsync(int sessionPort)
     {
         try { InternetStatus = "NS relay: connecting as host…"; } catch { /* ignore */ }
+        await Relay.TryStartAsync();
+        WsRelay.TryStart();
         await OpenInternetPortAsync(sessionPort);
     }
 
@@ -163,6 +168,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
     {
         // Unsubscribed first so no prompt opens during teardown.
         Host.IncomingRequested -= OnIncomingRequested;
+        Host.SessionStarted -= OnSessionStarted;
         try { _directoryCts?.Cancel(); } catch { /* ignore */ }
         try { WsRelay.Dispose(); } catch { /* ignore */ }
         try { Relay.Dispose(); } catch { /* ignore */ }
@@ -221,6 +227,42 @@ public sealed class RemoteDesktopRuntime : IDisposable
             // Any failure while prompting rejects, so a request is never left pending.
             request.Reject();
         }
+    }
+
+    /// <summary>
+    /// Each accepted incoming session is written to the history as incoming and gets the host
+    /// session window, and the privacy cover while its grant asks for one. The session's events
+    /// are subscribed here, on the raising thread, before its first frame; the UI work is queued
+    /// to the dispatcher in order, so the window exists before any update reaches it.
+    /// </summary>
+    private void OnSessionStarted(HostSession session)
+    {
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher is null) return;
+
+        SessionHistoryEntry? entry = null;
+        HostSessionControlWindow? window = null;
+        PrivacyCoverWindow? cover = null;
+        session.TransferProgressChanged += u => dispatcher.BeginInvoke(() => window?.ShowTransferProgress(u));
+        session.TransferStatus += m => dispatcher.BeginInvoke(() => window?.AppendTransfer(m));
+        session.Ended += () => dispatcher.BeginInvoke(() =>
+        {
+            if (entry is not null) AppServices.Instance.Sessions.End(entry);
+            cover?.Close();
+            window?.CloseFromSessionEnd();
+        });
+        dispatcher.BeginInvoke(() =>
+        {
+            entry = AppServices.Instance.Sessions.Start(session.RemoteId, session.RemoteAlias, incoming: true);
+            if (session.Grant.Privacy)
+            {
+                cover = new PrivacyCoverWindow();
+                cover.Show();
+            }
+            window = new HostSessionControlWindow(session.RemoteAlias, IdService.FormatDisplay(session.RemoteId),
+                session.Disconnect, session.Grant, session.SendAsync, session.CancelTransfer);
+            window.Show();
+        });
     }
 
     public async Task<(string Host, int Port, string Alias)> ResolveTargetAsync(

@@ -36,6 +36,15 @@ public sealed class PrivacyCoverWindow : Window
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtr")]
     private static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
 
+    /// <summary>
+    /// WDA_EXCLUDEFROMCAPTURE keeps the cover out of screen captures, so the viewer still sees the
+    /// desktop under it.
+    /// </summary>
+    private const uint WdaExcludeFromCapture = 0x00000011;
+
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint dwAffinity);
+
     public PrivacyCoverWindow()
     {
         Title = "NS Remote Desktop — screen hidden";
@@ -80,5 +89,6 @@ public sealed class PrivacyCoverWindow : Window
         var ex = GetWindowLongPtr(hwnd, GwlExStyle).ToInt64();
         ex |= WsExTransparent | WsExToolWindow | WsExNoActivate;
         SetWindowLongPtr(hwnd, GwlExStyle, new IntPtr(ex));
+        SetWindowDisplayAffinity(hwnd, WdaExcludeFromCapture);
     }
 }
