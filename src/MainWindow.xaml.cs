@@ -17,6 +17,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataContext = new RenvoNex.ViewModels.MainViewModel();
         // The icon is kept in a field so it can be disposed when the tray is cleaned up; a null
         // result leaves the icon set in XAML.
         _trayIconHandle = LoadTrayIcon();
