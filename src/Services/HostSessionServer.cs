@@ -677,7 +677,8 @@ public sealed class HostSession
         catch (OperationCanceledException)
         {
             batch.ReportCancelled(Progress);
-            try { await _channel.WriteTextAsync(10, "XFER|ABORTED"); } catch { }
+            // Bound to the session, so a session that ended meanwhile does not leave this waiting.
+            try { await _channel.WriteTextAsync(10, "XFER|ABORTED", _sessionCts.Token); } catch { }
             throw;
         }
         finally
