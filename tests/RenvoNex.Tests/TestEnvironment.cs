@@ -24,6 +24,10 @@ internal static class TestEnvironment
         Home = Directory.CreateTempSubdirectory("nsrd-tests-").FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        // GetFolderPath answers "" for a folder that does not exist, and the app's files would
+        // then land in the working folder.
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
 
         var api = $"http://127.0.0.1:{FreePort()}/api/";
         Server = new NsServerStandIn.NsServer(api);
