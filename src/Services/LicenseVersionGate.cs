@@ -29,10 +29,13 @@ public static class LicenseVersionGate
             using var response = NsServerApi.Send(HttpMethod.Get, $"version?current={Uri.EscapeDataString(CurrentVersion)}");
             var reply = NsServerApi.Read<VersionReply>(response);
             var url = reply?.DownloadUrl ?? string.Empty;
+            var allowed = response.IsSuccessStatusCode && reply?.Allowed == true;
             return new GateResult
             {
-                Allowed = response.IsSuccessStatusCode && reply?.Allowed == true,
-                Message = reply?.Message ?? (response.IsSuccessStatusCode ? string.Empty : $"The license server refused this copy ({(int)response.StatusCode})."),
+                Allowed = allowed,
+                Message = !string.IsNullOrWhiteSpace(reply?.Message) || allowed
+                    ? reply?.Message ?? string.Empty
+                    : $"The license server refused this copy ({(int)response.StatusCode}).",
                 Title = reply?.Title ?? string.Empty,
                 TryDownload = !string.IsNullOrWhiteSpace(url),
                 DownloadUrl = url,

@@ -21,10 +21,13 @@ internal static class NsServerApi
     public static Task<HttpResponseMessage> PostAsync(string relative, object body, CancellationToken ct) =>
         Http.PostAsJsonAsync(Url(relative), body, Json, ct);
 
-    /// <summary>Blocking call for the start-up checks, which run before any window exists.</summary>
+    /// <summary>
+    /// Blocking call to the licence server for the start-up checks, which run before any window
+    /// exists. It always goes to the built-in RelayEndpoints.LicenseApi, whatever NSRD_API says.
+    /// </summary>
     public static HttpResponseMessage Send(HttpMethod method, string relative, object? body = null)
     {
-        using var request = new HttpRequestMessage(method, Url(relative));
+        using var request = new HttpRequestMessage(method, new Uri(new Uri(RelayEndpoints.LicenseApi), relative));
         if (body is not null)
             request.Content = JsonContent.Create(body, options: Json);
         return Http.Send(request);

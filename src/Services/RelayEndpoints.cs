@@ -2,12 +2,16 @@ namespace RenvoNex.Services;
 
 /// <summary>
 /// Addresses of the NS server: the relay host (NSRD_RELAY) and the API base (NSRD_API). Both are
-/// read from the environment on each use, so a test or a private server can point them elsewhere.
+/// read from the environment on each use, so a test or a private server can point them elsewhere;
+/// the licence server (LicenseApi) is not.
 /// </summary>
 public static class RelayEndpoints
 {
     private const string DefaultRelay = "solvario.example";
     private const string DefaultApi = "https://solvario.example/api/";
+
+    /// <summary>The licence server (version check and registration): built in, never from a setting.</summary>
+    public const string LicenseApi = "https://solvario.example/api/";
 
     public static string RelayHost => Setting("NSRD_RELAY") ?? DefaultRelay;
 

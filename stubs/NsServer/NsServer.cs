@@ -1,7 +1,7 @@
 // Stand-in for the NS server, which is not this repository's and cannot be reached from here: a
 // small HttpListener program serving its API (README, "NS server API") from memory. Desks are
 // published and looked up, presence follows how recent a desk's last publish is, and myip answers
-// with the caller's address. Its licence endpoints (version, register) always refuse.
+// with the caller's address. The licence server is not served: the app asks only its own.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json;
@@ -75,17 +75,6 @@ public sealed class NsServer : IDisposable
                     break;
                 case ["myip"]:
                     await ReplyAsync(ctx, 200, new { ip = ctx.Request.RemoteEndPoint.Address.ToString() });
-                    break;
-                case ["version"]:
-                    await ReplyAsync(ctx, 403, new
-                    {
-                        allowed = false,
-                        title = "License",
-                        message = "This copy is not licensed by the NS server."
-                    });
-                    break;
-                case ["register"] when method == "POST":
-                    await ReplyAsync(ctx, 403, new { registered = false, message = "Registration refused by the license server." });
                     break;
                 default:
                     await ReplyAsync(ctx, 404, new { message = "No such endpoint." });

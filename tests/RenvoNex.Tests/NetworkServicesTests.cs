@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using RenvoNex.Services;
@@ -44,20 +45,31 @@ public class NetworkServicesTests
     }
 
     [Fact]
-    public void The_licence_gate_allows_nothing_the_server_refuses_or_cannot_answer()
+    public void The_licence_check_asks_only_its_own_server_whatever_NSRD_API_says()
     {
-        var refused = LicenseVersionGate.Check();
-        Assert.False(refused.Allowed);
-        Assert.False(string.IsNullOrWhiteSpace(refused.Message));
-        Assert.Throws<InvalidOperationException>(() => MachineRegistrationService.EnsureRegistered("123456789", "secret"));
-
+        // A server at NSRD_API that allows everything must not let an unlicensed copy start.
         var api = Environment.GetEnvironmentVariable("NSRD_API");
-        Environment.SetEnvironmentVariable("NSRD_API", $"http://127.0.0.1:{TestEnvironment.FreePort()}/api/");
+        using var yes = new HttpListener();
+        var url = $"http://127.0.0.1:{TestEnvironment.FreePort()}/api/";
+        yes.Prefixes.Add(url);
+        yes.Start();
+        _ = Task.Run(async () =>
+        {
+            while (yes.IsListening)
+            {
+                var ctx = await yes.GetContextAsync();
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write("{\"allowed\":true}"u8);
+                ctx.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("NSRD_API", url);
         try
         {
-            var unreachable = LicenseVersionGate.Check();
-            Assert.False(unreachable.Allowed);
-            Assert.False(unreachable.TryDownload);
+            var gate = LicenseVersionGate.Check();
+            Assert.False(gate.Allowed);
+            Assert.False(gate.TryDownload);
+            Assert.False(string.IsNullOrWhiteSpace(gate.Message));
             Assert.ThrowsAny<Exception>(() => MachineRegistrationService.EnsureRegistered("123456789", "secret"));
         }
         finally

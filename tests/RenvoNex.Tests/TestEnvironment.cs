@@ -28,6 +28,9 @@ internal static class TestEnvironment
         // then land in the working folder.
         Directory.CreateDirectory(Path.Combine(Home, ".config"));
         Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+        // The licence server's address is built in; HTTPS goes through a closed loopback port, so
+        // asking it fails here instead of leaving the machine.
+        Environment.SetEnvironmentVariable("https_proxy", $"http://127.0.0.1:{FreePort()}");
 
         var api = $"http://127.0.0.1:{FreePort()}/api/";
         Server = new NsServerStandIn.NsServer(api);
