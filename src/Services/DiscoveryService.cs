@@ -81,11 +81,12 @@ public sealed class DiscoveryService : IDisposable
         {
             while (true)
             {
-                await udp.SendAsync(query, endpoint, window.Token);
                 using var tick = CancellationTokenSource.CreateLinkedTokenSource(window.Token);
                 tick.CancelAfter(TimeSpan.FromMilliseconds(500));
                 try
                 {
+                    // A query that cannot be sent (no network) counts as no answer.
+                    await udp.SendAsync(query, endpoint, window.Token);
                     while (true)
                     {
                         var answer = await udp.ReceiveAsync(tick.Token);
