@@ -38,6 +38,9 @@ public sealed class RemoteDesktopClient : IAsyncDisposable
     public int RemoteScreenWidth { get; private set; } = 1920;
     public int RemoteScreenHeight { get; private set; } = 1080;
 
+    /// <summary>Starts the message of a connect that the other PC rejected; such a connect is not retried.</summary>
+    public const string RejectedPrefix = "Connection rejected on the other PC: ";
+
     public bool IsConnected => _stream != null && _channel != null;
     public string? ConnectedEndpoint { get; private set; }
 
@@ -159,7 +162,7 @@ public sealed class RemoteDesktopClient : IAsyncDisposable
             }
         }
         else if (resp.StartsWith("NSRD|DENY|", StringComparison.Ordinal))
-            throw new InvalidOperationException("Connection rejected on the other PC: " + resp.Substring("NSRD|DENY|".Length));
+            throw new InvalidOperationException(RejectedPrefix + resp.Substring("NSRD|DENY|".Length));
         else
             throw new InvalidOperationException("Unexpected host response: " + resp);
 

@@ -409,7 +409,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
                 status($"Connected via {endpoint} ({alias})");
                 return;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ex.Message.StartsWith(RemoteDesktopClient.RejectedPrefix, StringComparison.Ordinal))
             {
                 last = ex;
                 status($"Failed {endpoint}");
@@ -431,7 +431,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
                 status("Connected via NS relay (" + IdService.FormatDisplay(digits) + ")");
                 return;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ex.Message.StartsWith(RemoteDesktopClient.RejectedPrefix, StringComparison.Ordinal))
             {
                 last = ex;
             }
@@ -472,7 +472,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
             {
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!ex.Message.StartsWith(RemoteDesktopClient.RejectedPrefix, StringComparison.Ordinal))
             {
                 last = ex;
             }
