@@ -344,6 +344,11 @@ public sealed class HostSessionServer : IDisposable
                         rx.Report(session.Progress, "Receiving", rx.FileIndex <= 1);
                         break;
 
+                    case TypeFileStart:
+                        // Refused by the grant: the viewer's cancel path ends its send.
+                        await channel.WriteTextAsync(TypeInput, "XFER|CANCEL", ct);
+                        break;
+
                     case TypeFileData when grant.Files:
                         incoming.WriteChunk(payload);
                         rx?.AddBytes(payload.Length);

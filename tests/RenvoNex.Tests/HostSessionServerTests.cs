@@ -141,7 +141,7 @@ public class HostSessionServerTests
     }
 
     [Fact]
-    public async Task A_view_only_grant_ignores_files()
+    public async Task A_view_only_grant_cancels_the_viewers_file()
     {
         _settings.Settings.PermissionProfile = "View Only";
         using var server = StartServer();
@@ -154,6 +154,12 @@ public class HostSessionServerTests
         Assert.StartsWith("NSRD|OK", await viewer.HelloAsync("222333444", "right-pass"));
         var channel = new SessionChannel(viewer.Stream);
         await channel.SendFileAsync(file, null);
+        string? reply = null;
+        while (reply != "XFER|CANCEL")
+        {
+            var (type, payload) = await channel.ReadAsync().WaitAsync(Limit);
+            if (type == 10) reply = Encoding.UTF8.GetString(payload);
+        }
         await channel.DisposeAsync();
         viewer.Stream.Socket.Shutdown(SocketShutdown.Send);
         await ended.Task.WaitAsync(Limit);
