@@ -23,6 +23,8 @@ public sealed class RemoteDesktopRuntime : IDisposable
     public string InternetStatus { get; private set; } = "Checking…";
     public string? LastPublishedPublicIp { get; private set; }
     private CancellationTokenSource? _directoryCts;
+    /// <summary>The input locks of running sessions, touched on the UI thread only.</summary>
+    private readonly List<LocalInputLock> _inputLocks = new();
 
     public RemoteDesktopRuntime(IdService id, SettingsStore settings)
     {
@@ -169,6 +171,8 @@ public sealed class RemoteDesktopRuntime : IDisposable
         // Unsubscribed first so no prompt opens during teardown.
         Host.IncomingRequested -= OnIncomingRequested;
         Host.SessionStarted -= OnSessionStarted;
+        foreach (var inputLock in _inputLocks) inputLock.Dispose();
+        _inputLocks.Clear();
         try { _directoryCts?.Cancel(); } catch { /* ignore */ }
         try { WsRelay.Dispose(); } catch { /* ignore */ }
         try { Relay.Dispose(); } catch { /* ignore */ }
@@ -231,9 +235,10 @@ public sealed class RemoteDesktopRuntime : IDisposable
 
     /// <summary>
     /// Each accepted incoming session is written to the history as incoming and gets the host
-    /// session window, and the privacy cover while its grant asks for one. The session's events
-    /// are subscribed here, on the raising thread, before its first frame; the UI work is queued
-    /// to the dispatcher in order, so the window exists before any update reaches it.
+    /// session window, and the privacy cover and the local input lock while its grant asks for
+    /// them. The session's events are subscribed here, on the raising thread, before its first
+    /// frame; the UI work is queued to the dispatcher in order, so the window exists before any
+    /// update reaches it.
     /// </summary>
     private void OnSessionStarted(HostSession session)
     {
@@ -243,12 +248,14 @@ public sealed class RemoteDesktopRuntime : IDisposable
         SessionHistoryEntry? entry = null;
         HostSessionControlWindow? window = null;
         PrivacyCoverWindow? cover = null;
+        LocalInputLock? inputLock = null;
         session.TransferProgressChanged += u => dispatcher.BeginInvoke(() => window?.ShowTransferProgress(u));
         session.TransferStatus += m => dispatcher.BeginInvoke(() => window?.AppendTransfer(m));
         session.Ended += () => dispatcher.BeginInvoke(() =>
         {
             if (entry is not null) AppServices.Instance.Sessions.End(entry);
             cover?.Close();
+            if (inputLock is not null && _inputLocks.Remove(inputLock)) inputLock.Dispose();
             window?.CloseFromSessionEnd();
         });
         dispatcher.BeginInvoke(() =>
@@ -259,6 +266,8 @@ public sealed class RemoteDesktopRuntime : IDisposable
                 cover = new PrivacyCoverWindow();
                 cover.Show();
             }
+            if (session.Grant.Lock)
+                _inputLocks.Add(inputLock = new LocalInputLock());
             window = new HostSessionControlWindow(session.RemoteAlias, IdService.FormatDisplay(session.RemoteId),
                 session.Disconnect, session.Grant, session.SendAsync, session.CancelTransfer);
             window.Show();
