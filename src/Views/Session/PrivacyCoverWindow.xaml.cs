@@ -36,19 +36,13 @@ public sealed class PrivacyCoverWindow : Window
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtr")]
     private static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
 
-    /// <summary>
-    /// WDA_EXCLUDEFROMCAPTURE keeps the cover out of screen captures, so the viewer still sees the
-    /// desktop under it.
-    /// </summary>
-    private const uint WdaExcludeFromCapture = 0x00000011;
-
-    [DllImport("user32.dll")]
-    private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint dwAffinity);
-
     public PrivacyCoverWindow()
     {
         Title = "NS Remote Desktop — screen hidden";
         WindowStyle = WindowStyle.None;
+        // Windows passes mouse input through WS_EX_TRANSPARENT only on a layered window, and a
+        // layered window is also left out of the host's screen capture.
+        AllowsTransparency = true;
         ResizeMode = ResizeMode.NoResize;
         WindowState = WindowState.Normal;
         ShowInTaskbar = false;
@@ -89,6 +83,5 @@ public sealed class PrivacyCoverWindow : Window
         var ex = GetWindowLongPtr(hwnd, GwlExStyle).ToInt64();
         ex |= WsExTransparent | WsExToolWindow | WsExNoActivate;
         SetWindowLongPtr(hwnd, GwlExStyle, new IntPtr(ex));
-        SetWindowDisplayAffinity(hwnd, WdaExcludeFromCapture);
     }
 }
