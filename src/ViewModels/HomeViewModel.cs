@@ -58,7 +58,6 @@ public partial class HomeViewModel : ObservableObject
     {
         var svc = AppServices.Instance;
         DeskIdDisplay = svc.Id.DisplayId;
-        Alias = svc.Settings.Settings.Alias;
         PasswordVisible = svc.Settings.Settings.UnattendedPassword;
         // The mask is never shorter than 4 dots. A 2-character or empty password shows "••••", and
         // a 10-character one shows 10 dots.
@@ -106,6 +105,8 @@ public partial class HomeViewModel : ObservableObject
 
     public void Refresh()
     {
+        // Only here, not on each status poll, so an alias being typed is not put back.
+        Alias = AppServices.Instance.Settings.Settings.Alias;
         RefreshStatusOnly();
         RebuildRecent(AppServices.Instance);
     }
