@@ -154,10 +154,12 @@ public class HostSessionServerTests
         Assert.StartsWith("NSRD|OK", await viewer.HelloAsync("222333444", "right-pass"));
         var channel = new SessionChannel(viewer.Stream);
         await channel.SendFileAsync(file, null);
+        // Frames keep coming, so the whole wait is bounded, not each read.
+        using var deadline = new CancellationTokenSource(Limit);
         string? reply = null;
         while (reply != "XFER|CANCEL")
         {
-            var (type, payload) = await channel.ReadAsync().WaitAsync(Limit);
+            var (type, payload) = await channel.ReadAsync(deadline.Token);
             if (type == 10) reply = Encoding.UTF8.GetString(payload);
         }
         await channel.DisposeAsync();
@@ -185,9 +187,10 @@ public class HostSessionServerTests
         var channel = new SessionChannel(viewer.Stream);
         var header = "";
         var body = new MemoryStream();
+        using var deadline = new CancellationTokenSource(Limit);
         while (true)
         {
-            var (type, payload) = await channel.ReadAsync().WaitAsync(Limit);
+            var (type, payload) = await channel.ReadAsync(deadline.Token);
             if (type == 2) header = Encoding.UTF8.GetString(payload);
             else if (type == 3) body.Write(payload);
             else if (type == 4) break;
