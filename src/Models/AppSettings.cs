@@ -58,7 +58,7 @@ public class AppSettings
     /// Together with AllowUnattendedAccess this decides whether a session needs a manual accept.
     /// </summary>
     public bool RequireAccept { get; set; } = true;
-    public bool AllowUnattendedAccess { get; set; } = true;
+    public bool AllowUnattendedAccess { get; set; }
 
     // ---- Recording ---------------------------------------------------------
     public bool AutoRecord { get; set; }                             // record every incoming session

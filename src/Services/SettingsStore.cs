@@ -26,10 +26,10 @@ public class SettingsStore
 
         bool changed = false;
 
-        // On first run, unattended access is turned on by default.
+        // On first run, unattended access stays off until the user turns it on.
         if (!hadExistingFile)
         {
-            Settings.AllowUnattendedAccess = true;
+            Settings.AllowUnattendedAccess = false;
             changed = true;
         }
 

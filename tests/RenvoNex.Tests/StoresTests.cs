@@ -15,7 +15,7 @@ public class StoresTests
         var password = first.Settings.UnattendedPassword;
         Assert.Equal(8, password.Length);
         Assert.False(PasswordGenerator.IsWeakOrEmpty(password));
-        Assert.True(first.Settings.AllowUnattendedAccess);
+        Assert.False(first.Settings.AllowUnattendedAccess);
         Assert.True(File.Exists(AppPaths.SettingsFile));
         Assert.Equal(password, new SettingsStore().Settings.UnattendedPassword);
 
