@@ -108,10 +108,11 @@ public sealed class HostSessionServer : IDisposable
     }
 
     /// <summary>
-    /// Keeps one HOST registration on the NS relay. The relay says nothing to a waiting host, so a
-    /// registration still pending after RelaySettle counts as online. Each pairing is served like a
-    /// TCP connection and registration starts again at once; so does a registration that drops
-    /// after it settled, while one that fails before settling waits RelayRetryPause first.
+    /// Keeps one HOST registration on the NS relay. The relay tells a waiting host nothing that
+    /// RelaySession reports (at most a PING), so a registration still pending after RelaySettle
+    /// counts as online. Each pairing is served like a TCP connection and registration starts again
+    /// at once; so does a registration that drops after it settled, while one that fails before
+    /// settling waits RelayRetryPause first.
     /// </summary>
     private async Task RelayLoopAsync(CancellationToken ct)
     {

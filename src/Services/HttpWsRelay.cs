@@ -117,6 +117,15 @@ public sealed class HttpWsRelay : IDisposable
 
     private async Task RegisterHostAsync(string deskId, WebSocket ws)
     {
+        // A host still connected keeps its Desk ID; only a registration whose host is gone is replaced.
+        if (_waiting.TryGetValue(deskId, out var live) && live.Socket.State == WebSocketState.Open)
+        {
+            try { await ws.SendAsync(Encoding.UTF8.GetBytes("ERR|This Desk ID is already online on the relay"), WebSocketMessageType.Text, true, CancellationToken.None); } catch { }
+            try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "in use", CancellationToken.None); } catch { }
+            ws.Dispose();
+            return;
+        }
+
         if (_waiting.TryRemove(deskId, out var old))
         {
             try { old.Cancel.Cancel(); } catch { }
@@ -130,13 +139,18 @@ public sealed class HttpWsRelay : IDisposable
         {
             try
             {
+                // The PING (which RelaySession ignores) is what notices a host whose connection dropped.
                 while (!cts.IsCancellationRequested && ws.State == WebSocketState.Open)
+                {
                     await Task.Delay(1500, cts.Token);
+                    await ws.SendAsync(Encoding.UTF8.GetBytes("PING"), WebSocketMessageType.Text, true, CancellationToken.None);
+                }
             }
             catch (OperationCanceledException) { }
         }
         finally
         {
+            waiter.Stopped.TrySetResult();
             if (!waiter.Paired)
             {
                 _waiting.TryRemove(new KeyValuePair<string, WaitingWs>(deskId, waiter));
@@ -164,6 +178,8 @@ public sealed class HttpWsRelay : IDisposable
 
         host.Paired = true;
         try { host.Cancel.Cancel(); } catch { }
+        // No PING may follow the OK.
+        await host.Stopped.Task;
 
         var ok = Encoding.UTF8.GetBytes("OK");
         try
@@ -207,6 +223,7 @@ public sealed class HttpWsRelay : IDisposable
         public WebSocket Socket { get; }
         public CancellationTokenSource Cancel { get; }
         public bool Paired { get; set; }
+        public TaskCompletionSource Stopped { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public WaitingWs(WebSocket socket, CancellationTokenSource cancel)
         {
             Socket = socket;

@@ -118,6 +118,14 @@ public sealed class InProcessRelay : IDisposable
 
     private async Task RegisterHostAsync(string deskId, TcpClient tcp, NetworkStream stream)
     {
+        // A host still connected keeps its Desk ID; only a registration whose host is gone is replaced.
+        if (_waiting.TryGetValue(deskId, out var live) && IsConnected(live.Tcp))
+        {
+            await WriteLineAsync(stream, "ERR|This Desk ID is already online on the relay");
+            tcp.Close();
+            return;
+        }
+
         if (_waiting.TryRemove(deskId, out var old))
         {
             try { old.Cancel.Cancel(); } catch { }

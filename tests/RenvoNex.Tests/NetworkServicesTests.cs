@@ -89,6 +89,9 @@ public class NetworkServicesTests
         var hostStream = host.GetStream();
         await NetworkProtocol.WriteLineAsync(hostStream, "HOST|111 222 333", default);
         await Task.Delay(300);
+        using var second = new TcpClient("127.0.0.1", port);
+        await NetworkProtocol.WriteLineAsync(second.GetStream(), "HOST|111222333", default);
+        Assert.StartsWith("ERR|", await NetworkProtocol.ReadLineAsync(second.GetStream(), default).WaitAsync(Limit));
         using var client = new TcpClient("127.0.0.1", port);
         var clientStream = client.GetStream();
         await NetworkProtocol.WriteLineAsync(clientStream, "CLIENT|111222333", default);
@@ -113,8 +116,19 @@ public class NetworkServicesTests
         using var relay = new HttpWsRelay();
         Assert.True(relay.TryStart(), relay.Status);
 
+        // A host whose connection dropped gives its Desk ID up; one still connected keeps it.
+        using (var dropped = new System.Net.WebSockets.ClientWebSocket())
+        {
+            await dropped.ConnectAsync(new Uri(RelayEndpoints.WsUrl("HOST", "444555666")), default).WaitAsync(Limit);
+            dropped.Abort();
+        }
         var hostTask = RelaySession.ConnectAsync("HOST", "444555666");
-        await Task.Delay(500);
+        for (var tries = 0; tries < 10 && await Task.WhenAny(hostTask, Task.Delay(1000)) == hostTask; tries++)
+        {
+            await Task.Delay(1000);
+            hostTask = RelaySession.ConnectAsync("HOST", "444555666");
+        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => RelaySession.ConnectAsync("HOST", "444555666").WaitAsync(Limit));
         await using var client = await RelaySession.ConnectAsync("CLIENT", "444 555 666", timeout: Limit).WaitAsync(Limit);
         await using var host = await hostTask.WaitAsync(Limit);
 
