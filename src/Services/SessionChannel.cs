@@ -23,11 +23,12 @@ public sealed class SessionChannel : IAsyncDisposable
     private readonly CancellationTokenSource _writerCts = new();
     private readonly Task _writerTask;
 
-    private int _latestMoveX;
-    private int _latestMoveY;
+    // x in the high half, y in the low half, so the writer never pairs a new x with an old y.
+    private long _latestMove;
     private int _moveSeq;
     private int _moveSentSeq;
     private int _disposed;
+    private int _writerStopped;
     private long _lastFlushTick;
 
     public SessionChannel(Stream stream)
@@ -42,8 +43,7 @@ public sealed class SessionChannel : IAsyncDisposable
     /// </summary>
     public void QueueMouseMove(int x, int y)
     {
-        Volatile.Write(ref _latestMoveX, x);
-        Volatile.Write(ref _latestMoveY, y);
+        Volatile.Write(ref _latestMove, ((long)x << 32) | (uint)y);
         // The sequence number, not the coordinates, marks a move as pending. The writer compares
         // it with _moveSentSeq, so a move to the same point as the last one is still sent.
         Interlocked.Increment(ref _moveSeq);
@@ -66,6 +66,9 @@ public sealed class SessionChannel : IAsyncDisposable
         else
             _bulkQ.Enqueue(packet);
         try { _signal.Release(); } catch { }
+        // A writer that has already stopped leaves nobody to write it.
+        if (Volatile.Read(ref _writerStopped) != 0)
+            FailQueued();
 
         // Cancelling ct only stops the caller waiting. The packet stays queued and may still be
         // written.
@@ -118,6 +121,19 @@ public sealed class SessionChannel : IAsyncDisposable
         }
         catch (OperationCanceledException) { }
         catch { }
+        finally
+        {
+            // A failed write or disposal ends the writer; what is still queued fails instead of
+            // waiting forever.
+            Volatile.Write(ref _writerStopped, 1);
+            FailQueued();
+        }
+    }
+
+    private void FailQueued()
+    {
+        while (_controlQ.TryDequeue(out OutPacket packet) || _bulkQ.TryDequeue(out packet))
+            packet.Done?.TrySetException(new IOException("The session connection is closed."));
     }
 
     private bool HasPendingMove()
@@ -129,8 +145,9 @@ public sealed class SessionChannel : IAsyncDisposable
         if (seq == Volatile.Read(ref _moveSentSeq))
             return;
 
-        int x = Volatile.Read(ref _latestMoveX);
-        int y = Volatile.Read(ref _latestMoveY);
+        long move = Volatile.Read(ref _latestMove);
+        int x = (int)(move >> 32);
+        int y = (int)move;
         // The sequence is recorded before the write. A move arriving during the write bumps
         // _moveSeq again and is sent on a later pass.
         Volatile.Write(ref _moveSentSeq, seq);

@@ -23,7 +23,7 @@ public class SessionChannelTests
             {
                 case 2: incoming.Begin(Encoding.UTF8.GetString(payload)); break;
                 case 3: incoming.WriteChunk(payload); break;
-                case 4: completed.Add(incoming.Complete()); break;
+                case 4: completed.Add(incoming.Complete()!); break;
                 case EndOfTest: return completed;
             }
         }
@@ -95,5 +95,16 @@ public class SessionChannelTests
         await using var channel = new SessionChannel(new MemoryStream(header));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => channel.ReadAsync().WaitAsync(Timeout));
+    }
+
+    [Fact]
+    public async Task WriteAsync_AfterAFailedWrite_FailsInsteadOfWaitingForever()
+    {
+        var closed = new MemoryStream();
+        closed.Dispose();
+        await using var channel = new SessionChannel(closed);
+
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => channel.WriteAsync(3, [1]).WaitAsync(Timeout));
+        await Assert.ThrowsAsync<IOException>(() => channel.WriteTextAsync(10, "INP|KD|65").WaitAsync(Timeout));
     }
 }
