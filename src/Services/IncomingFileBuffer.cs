@@ -59,13 +59,16 @@ public sealed class IncomingFileBuffer
             Directory.CreateDirectory(dir);
 
         // An existing file is never overwritten. The new one gets a time suffix, such as
-        // "doc_142530.txt", and FileName is updated to match.
+        // "doc_142530.txt" (then "doc_142530_2.txt" if that is taken too), and FileName is
+        // updated to match.
         if (File.Exists(_fullPath))
         {
             string baseName = Path.GetFileNameWithoutExtension(_fullPath);
             string ext = Path.GetExtension(_fullPath);
             string? parent = Path.GetDirectoryName(_fullPath);
             _fullPath = Path.Combine(parent!, $"{baseName}_{DateTime.Now:HHmmss}{ext}");
+            for (int n = 2; File.Exists(_fullPath); n++)
+                _fullPath = Path.Combine(parent!, $"{baseName}_{DateTime.Now:HHmmss}_{n}{ext}");
             FileName = Path.GetRelativePath(SessionChannel.TransferFolder, _fullPath).Replace('\\', '/');
         }
 
@@ -80,11 +83,18 @@ public sealed class IncomingFileBuffer
     }
 
     /// <summary>
-    /// Valid only after Begin, because _fullPath is null once closed.
+    /// Valid only after Begin, because _fullPath is null once closed. Null when the last buffered
+    /// bytes cannot be written (a full disk): the partial file is removed, as on Abort.
     /// </summary>
-    public string Complete()
+    public string? Complete()
     {
         string path = _fullPath!;
+        try { _fs?.Dispose(); }
+        catch
+        {
+            Abort();
+            return null;
+        }
         Close();
         return path;
     }
