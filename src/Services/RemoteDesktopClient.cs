@@ -60,6 +60,8 @@ public sealed class RemoteDesktopClient : IAsyncDisposable
             StatusChanged?.Invoke($"Connecting to {host}:{port}…");
 
             var tcp = new TcpClient { NoDelay = true, ReceiveBufferSize = 2 * 1024 * 1024 };
+            // Held before connecting, so a connect that times out or is refused closes it too.
+            _connection = new TcpConnectionHolder(tcp);
             using (var tcpCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 tcpCts.CancelAfter(connectTimeout ?? TimeSpan.FromSeconds(8));
@@ -68,7 +70,6 @@ public sealed class RemoteDesktopClient : IAsyncDisposable
 
             ConnectedEndpoint = $"{host}:{port}";
             _stream = tcp.GetStream();
-            _connection = new TcpConnectionHolder(tcp);
 
             await CompleteHandshakeAsync(localDeskId, localAlias, password, ct);
         }
@@ -417,6 +418,9 @@ public sealed class RemoteDesktopClient : IAsyncDisposable
         catch
         {
             StatusChanged?.Invoke("Disconnected — remote PC closed the link");
+            // The link is gone: release it, unless a reconnect has already replaced it.
+            if (!ct.IsCancellationRequested && _channel == channel)
+                await DisposeAsync();
         }
     }
 
