@@ -13,6 +13,10 @@ namespace RenvoNex;
 public partial class MainWindow : Window
 {
     private System.Drawing.Icon? _trayIconHandle;
+    private bool _exiting;
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 
     public MainWindow()
     {
@@ -51,10 +55,13 @@ public partial class MainWindow : Window
                 g.DrawString("NS", font, brush, 0f, 2f);
             }
 
-            // GetHicon creates an unmanaged icon handle; the clone is returned so the wrapper from
-            // FromHandle can be disposed here.
-            using var icon = System.Drawing.Icon.FromHandle(bmp.GetHicon());
-            return (System.Drawing.Icon)icon.Clone();
+            // GetHicon creates an unmanaged icon handle that FromHandle's wrapper does not own; the
+            // clone is returned, and the handle is destroyed here.
+            var hIcon = bmp.GetHicon();
+            using var icon = System.Drawing.Icon.FromHandle(hIcon);
+            var clone = (System.Drawing.Icon)icon.Clone();
+            DestroyIcon(hIcon);
+            return clone;
         }
         catch
         {
@@ -76,6 +83,19 @@ public partial class MainWindow : Window
 
     private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
+        if (AppServices.Instance.Settings.Settings.CloseToTray && !_exiting)
+        {
+            // The close is cancelled and the window hides to the tray; WPF refuses a Hide during
+            // Closing, so it runs right after.
+            e.Cancel = true;
+            Dispatcher.BeginInvoke(() =>
+            {
+                Hide();
+                ShowInTaskbar = false;
+            });
+            return;
+        }
+
         // Closing and Exit both release the tray icon and the runtime, so whichever path ends the
         // app leaves no orphaned tray icon.
         CleanupTray();
@@ -94,6 +114,7 @@ public partial class MainWindow : Window
 
     private void Exit_Click(object sender, RoutedEventArgs e)
     {
+        _exiting = true;
         CleanupTray();
         try { AppServices.Instance.Runtime.Dispose(); } catch { }
         Application.Current.Shutdown();
