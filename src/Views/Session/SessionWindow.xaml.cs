@@ -22,6 +22,7 @@ public partial class SessionWindow : Window
         PreviewKeyDown += SessionWindow_PreviewKeyDown;
         PreviewKeyUp += SessionWindow_PreviewKeyUp;
         PreviewTextInput += SessionWindow_PreviewTextInput;
+        Deactivated += SessionWindow_Deactivated;
 
         AllowDrop = true;
         DragOver += SessionWindow_DragOver;
@@ -126,6 +127,17 @@ public partial class SessionWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>
+    /// Keys still held when the window loses focus (Alt+Tab) are released on the remote now, since
+    /// their key-up goes to another window.
+    /// </summary>
+    private void SessionWindow_Deactivated(object? sender, EventArgs e)
+    {
+        foreach (var vk in _keysDown)
+            _vm.SendKeyUp(vk);
+        _keysDown.Clear();
+    }
+
     private void SessionWindow_PreviewTextInput(object? sender, TextCompositionEventArgs e)
     {
         if (_vm.ViewOnly || !_vm.IsConnected)
@@ -169,12 +181,13 @@ public partial class SessionWindow : Window
     }
 
     /// <summary>
-    /// Sends key-up for Ctrl (17), Shift (16) and Alt (18) if they are tracked as down, so a local
-    /// shortcut does not leave them stuck on the remote.
+    /// Sends key-up for Ctrl (17), Shift (16) and Alt (18), or their left/right codes (162/163,
+    /// 160/161, 164/165) that WPF reports, if they are tracked as down, so a local shortcut does
+    /// not leave them stuck on the remote.
     /// </summary>
     private void ReleaseRemoteModifiers()
     {
-        foreach (var vk in new[] { 17, 16, 18 })
+        foreach (var vk in new[] { 17, 16, 18, 162, 163, 160, 161, 164, 165 })
         {
             if (_keysDown.Remove(vk))
                 _vm.SendKeyUp(vk);
@@ -290,7 +303,7 @@ public partial class SessionWindow : Window
 
         var pos = e.GetPosition(RemoteImage);
         UpdateLocalCursor(pos);
-        if (!TryMap(pos, out var x, out var y))
+        if (!TryMap(pos, out var x, out var y, clampToEdge: true))
             return;
         _vm.SendMouseUp("L", x, y);
     }
@@ -314,7 +327,7 @@ public partial class SessionWindow : Window
 
         var pos = e.GetPosition(RemoteImage);
         UpdateLocalCursor(pos);
-        if (!TryMap(pos, out var x, out var y))
+        if (!TryMap(pos, out var x, out var y, clampToEdge: true))
             return;
         _vm.SendMouseUp("R", x, y);
     }
@@ -344,7 +357,7 @@ public partial class SessionWindow : Window
 
         var pos = e.GetPosition(RemoteImage);
         UpdateLocalCursor(pos);
-        if (!TryMap(pos, out var x, out var y))
+        if (!TryMap(pos, out var x, out var y, clampToEdge: true))
             return;
         _vm.SendMouseUp("M", x, y);
         e.Handled = true;
@@ -392,9 +405,10 @@ public partial class SessionWindow : Window
     /// Maps a point on the Uniform-stretched image to remote screen pixels and returns false in the
     /// letterbox bars. Example: a 1000×500 image area showing a 1920×1080 frame gives scale 0.4630,
     /// fit 888.9×500, offsetX 55.6; a point at x 500 is relX 0.5, so remoteX = round(0.5×1919) =
-    /// 960.
+    /// 960. With clampToEdge, a point outside the picture maps to its nearest edge instead (a
+    /// button released there must still reach the remote).
     /// </summary>
-    private bool TryMap(Point pos, out int remoteX, out int remoteY)
+    private bool TryMap(Point pos, out int remoteX, out int remoteY, bool clampToEdge = false)
     {
         remoteX = 0;
         remoteY = 0;
@@ -419,7 +433,7 @@ public partial class SessionWindow : Window
         var offsetX = (displayW - fitW) / 2;
         var offsetY = (displayH - fitH) / 2;
 
-        if (pos.X < offsetX || pos.Y < offsetY || pos.X > offsetX + fitW || pos.Y > offsetY + fitH)
+        if (!clampToEdge && (pos.X < offsetX || pos.Y < offsetY || pos.X > offsetX + fitW || pos.Y > offsetY + fitH))
             return false;
 
         var relX = (pos.X - offsetX) / fitW;
