@@ -31,6 +31,8 @@ public partial class SessionViewModel : ObservableObject
     private CancellationTokenSource? _transferCts;
     private CancellationTokenSource? _connectCts;
     private string? _lastClipboardSig;
+    // The files that last reached the remote clipboard; _lastClipboardSig is only the last seen.
+    private string? _sentClipboardSig;
     private string? _lastLocalTextSig;
     private uint _seenLocalClipSeq;
     private long _lastFrameTick;
@@ -157,6 +159,7 @@ public partial class SessionViewModel : ObservableObject
                     // from treating them as a new local copy and sending them back to the remote
                     // PC.
                     _lastClipboardSig = string.Join("\n", paths);
+                    _sentClipboardSig = _lastClipboardSig;
                     ShowFiles = true;
                     ChatMessages.Add($"System: {paths.Count} item(s) from remote ready — right‑click → Paste or Ctrl+V on this PC");
                     Status = "Remote files ready — Paste here";
@@ -253,7 +256,7 @@ public partial class SessionViewModel : ObservableObject
                 // already holds them, so only a paste is requested and nothing is re-sent.
                 if (pasteAfter
                     && !string.IsNullOrEmpty(sig)
-                    && sig == _lastClipboardSig
+                    && sig == _sentClipboardSig
                     && !_transferBusy)
                 {
                     await _client.PasteRemoteAsync();
@@ -416,7 +419,10 @@ public partial class SessionViewModel : ObservableObject
             // Done is reported only when at least one item succeeded. If every item failed, the
             // progress is left unfinished.
             if (ok > 0)
+            {
                 batch.ReportDone(_client.NewProgress(), "Sent");
+                _sentClipboardSig = BuildClipSig(list);
+            }
 
             // The clipboard batch is always closed. A paste is requested only if something
             // arrived, e.g. 0 of 2 items sent means no paste.
@@ -773,6 +779,7 @@ public partial class SessionViewModel : ObservableObject
         StopClipboardWatch();
         // Clearing the signature lets the current clipboard files be sent again on the new link.
         _lastClipboardSig = null;
+        _sentClipboardSig = null;
         // The old connection is disposed before connecting again with the same client instance.
         // Failures are ignored so reconnect always proceeds.
         try { await _client.DisposeAsync(); }
@@ -791,8 +798,9 @@ public partial class SessionViewModel : ObservableObject
             var target = StreamQualityOptions.Normalize(_preferredQuality);
             if (string.IsNullOrWhiteSpace(target) || target == "Speed")
                 target = "High";
-            // Nothing happens if the user already chose the target quality.
-            if (string.Equals(StreamQuality, target, StringComparison.OrdinalIgnoreCase))
+            // Nothing happens once the quality has left the Speed start, e.g. the user already chose
+            // one.
+            if (!string.Equals(StreamQuality, "Speed", StringComparison.OrdinalIgnoreCase))
                 return;
 
             // The change is made on the UI thread because setting StreamQuality triggers
