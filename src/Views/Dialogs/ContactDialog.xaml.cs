@@ -34,7 +34,7 @@ public partial class ContactDialog : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (string.IsNullOrWhiteSpace(AliasBox.Text) || string.IsNullOrWhiteSpace(DeskIdBox.Text))
+        if (string.IsNullOrWhiteSpace(AliasBox.Text) || !DeskIdBox.Text.Any(char.IsDigit))
         {
             NsDialog.Show("Alias and Desk ID are required.",
                           "NS Remote Desktop", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -43,7 +43,7 @@ public partial class ContactDialog : Window
 
         Contact.Alias      = AliasBox.Text.Trim();
         // Only digits are kept, so spaces or dashes typed in the ID are removed; input with no
-        // digits at all saves an empty ID.
+        // digits at all was refused above.
         Contact.DeskId     = new string(DeskIdBox.Text.Where(char.IsDigit).ToArray());
         // A blank group falls back to "Favorites".
         Contact.Group      = string.IsNullOrWhiteSpace(GroupBox.Text) ? "Favorites" : GroupBox.Text.Trim();
