@@ -764,7 +764,8 @@ public partial class SessionViewModel : ObservableObject
         finally
         {
             IsBusy = false;
-            CanReconnect = true;
+            // Only EndAsync cancels a connect, and it has turned Reconnect off for good.
+            CanReconnect = _connectCts?.IsCancellationRequested != true;
         }
     }
 
