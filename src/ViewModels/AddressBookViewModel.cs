@@ -10,7 +10,7 @@ using System.Windows;
 
 namespace RenvoNex.ViewModels;
 
-/// <summary>ViewModel za tab "Address book" u main window-u.</summary>
+/// <summary>ViewModel for the "Address book" tab in the main window.</summary>
 public partial class AddressBookViewModel : ObservableObject
 {
     public event Action<string, string, bool>? ConnectRequested; // desk, alias, fileTransferOnly
