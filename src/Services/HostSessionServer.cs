@@ -19,7 +19,7 @@ public sealed class HostSessionServer : IDisposable
     private const byte TypeFileStart = 2;
     private const byte TypeFileData = 3;
     private const byte TypeFileEnd = 4;
-    private const byte TypeInput = 10;
+    internal const byte TypeInput = 10;
     private const int LastPort = 7080;
     private static readonly TimeSpan AcceptWait = TimeSpan.FromSeconds(120);
     private static readonly TimeSpan RelaySettle = TimeSpan.FromSeconds(3);
@@ -684,7 +684,7 @@ public sealed class HostSession
         {
             batch.ReportCancelled(Progress);
             // Bound to the session, so a session that ended meanwhile does not leave this waiting.
-            try { await _channel.WriteTextAsync(10, "XFER|ABORTED", _sessionCts.Token); } catch { }
+            try { await _channel.WriteTextAsync(HostSessionServer.TypeInput, "XFER|ABORTED", _sessionCts.Token); } catch { }
             throw;
         }
         finally
@@ -697,7 +697,7 @@ public sealed class HostSession
     public void CancelTransfer()
     {
         CancelSend();
-        _ = _channel.WriteTextAsync(10, "XFER|CANCEL");
+        _ = _channel.WriteTextAsync(HostSessionServer.TypeInput, "XFER|CANCEL");
     }
 
     internal void CancelSend()

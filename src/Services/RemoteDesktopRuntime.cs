@@ -55,7 +55,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
             Settings.Settings.ListenPort = boundPort;
             Settings.Save();
             // Runs after Host.Start so the rule targets the port actually bound.
-            NetworkHelper.TryAllowFirewall(boundPort, 37070);
+            NetworkHelper.TryAllowFirewall(boundPort, DiscoveryService.Port);
             NetworkHelper.TryAllowFirewallPort(7100, "NS Remote Relay");
 
             Discovery.Start();
@@ -92,7 +92,7 @@ public sealed class RemoteDesktopRuntime : IDisposable
         {
             // Mapping runs before publishing so the router's external IP, if UPnP reports one, is
             // what gets published.
-            await Upnp.TryMapAsync(port, 37070);
+            await Upnp.TryMapAsync(port, DiscoveryService.Port);
             var parts = new List<string>();
             // Relay status is shown only while the relay runs and has text.
             if (!string.IsNullOrWhiteSpace(Relay.Status) && Relay.IsRunning)

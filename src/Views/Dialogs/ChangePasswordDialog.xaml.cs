@@ -26,7 +26,7 @@ public partial class ChangePasswordDialog : Window
     {
         // The length check uses the untrimmed text, but the saved value is trimmed, so padded
         // input can still save fewer than 4 characters.
-        if (string.IsNullOrWhiteSpace(PasswordBox.Password) || PasswordBox.Password.Length < 4)
+        if (string.IsNullOrWhiteSpace(PasswordBox.Password) || PasswordBox.Password.Length < Services.PasswordGenerator.MinLength)
         {
             ErrorText.Text = "Password must be at least 4 characters.";
             return;
